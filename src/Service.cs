@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -28,6 +29,8 @@ namespace ETMSProxy
 
         public ETProxyService()
         {
+            InitializeComponent();
+
             MasterServerCheckTimer = new System.Timers.Timer();
             MasterServerCheckTimer.Interval = 30*60*1000;
             MasterServerCheckTimer.Elapsed += MSChecker.ExternalTimerInit;
@@ -169,7 +172,7 @@ namespace ETMSProxy
             return _fallbackIp;
         }
 
-        private static readonly IPAddress _mainIp = new IPAddress(new byte[] {192, 246, 40, 60});
-        private static readonly IPAddress _fallbackIp = new IPAddress(new byte[] {203, 0, 113, 73});
+        private static readonly IPAddress _mainIp = IPAddress.Parse(ConfigurationManager.AppSettings["MainIp"]);
+        private static readonly IPAddress _fallbackIp = IPAddress.Parse(ConfigurationManager.AppSettings["FallbackIp"]);
     }
 }
