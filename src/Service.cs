@@ -148,6 +148,7 @@ namespace ETMSProxy
         public static void ExternalTimerInit(Object sender, ElapsedEventArgs e)
         {
             ETProxyService.MasterServerIP = GetMasterServerIPAddress();
+            ETProxyService.udpProxy.OutboundEndPoint = new IPEndPoint(ETProxyService.MasterServerIP, 27950);
         }
 
         public static IPAddress GetMasterServerIPAddress()

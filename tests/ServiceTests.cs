@@ -108,6 +108,25 @@ namespace ETMSProxy
         }
 
         [Fact]
+        public void RecheckPointsRunningProxyAtNewlyChosenMaster()
+        {
+            new ETProxyService();
+            var proxy = ETProxyService.udpProxy;
+            proxy.ListenerEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
+            proxy.Start();
+            proxy.RunServer();
+            using (var fallback = Udp("127.0.0.2", 27950))
+            using (var client = Udp("127.0.0.1", 0))
+            {
+                SetMainIp("0.0.0.0");
+                MSChecker.ExternalTimerInit(null, null);
+                Send(client, "query", proxy.ListenerSocket.LocalEndPoint);
+                Assert.Equal("query", Receive(fallback));
+                proxy.Loopy = false;
+            }
+        }
+
+        [Fact]
         public void HostsFileGetsRedirectUnderCommentOnce()
         {
             new ETProxyService();
