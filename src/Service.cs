@@ -116,7 +116,7 @@ namespace ETMSProxy
 
             var runThread = new Thread(() =>
                 {
-                    var receivedBytes = new byte[1024];
+                    var receivedBytes = new byte[65535];
                     int receiveTotal = 0;
 
                     while (Loopy)
@@ -135,6 +135,8 @@ namespace ETMSProxy
 
                         Thread.Sleep(50);
                     }
+                    ListenerSocket.Close();
+                    OutboundSocket.Close();
 
                 });
             runThread.Start();

@@ -43,7 +43,7 @@ namespace ETMSProxy
 
         static string Receive(Socket socket)
         {
-            var buffer = new byte[1024];
+            var buffer = new byte[2048];
             return Encoding.ASCII.GetString(buffer, 0, socket.Receive(buffer));
         }
 
@@ -71,7 +71,6 @@ namespace ETMSProxy
                 Send(client, "late", new IPEndPoint(IPAddress.Loopback, 27950));
                 master.ReceiveTimeout = 500;
                 Assert.Throws<SocketException>(() => Receive(master));
-                ETProxyService.udpProxy.ListenerSocket.Close();
             }
         }
 
@@ -92,8 +91,9 @@ namespace ETMSProxy
                 Send(last, "last", proxy.ListenerSocket.LocalEndPoint);
                 Assert.Equal("last", Receive(master));
 
-                Send(master, "answer", proxy.OutboundSocket.LocalEndPoint);
-                Assert.Equal("answer", Receive(last));
+                var answer = new string('a', 1500);
+                Send(master, answer, proxy.OutboundSocket.LocalEndPoint);
+                Assert.Equal(answer, Receive(last));
                 proxy.Loopy = false;
             }
         }
